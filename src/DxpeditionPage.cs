@@ -12,13 +12,19 @@ namespace Hcc.Module.Dxp;
 /// </summary>
 public static class DxpeditionPage
 {
-    public const string ListUrl = "https://clublog.org/expeditions.php";
+    /// <summary>
+    /// Club Log's address: CLUBLOG_URL when it is set, else the real site.
+    /// </summary>
+    public static string Site =>
+        Environment.GetEnvironmentVariable("CLUBLOG_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://clublog.org";
+
+    public static string ListUrl => Site + "/expeditions.php";
 
     public static string ChartsUrl(string call) =>
-        "https://clublog.org/charts/?c=" + Uri.EscapeDataString((call ?? "").Trim());
+        Site + "/charts/?c=" + Uri.EscapeDataString((call ?? "").Trim());
 
     public static string FindUrl(string expedition, string call) =>
-        "https://clublog.org/charts/index.php?c=" + Uri.EscapeDataString((expedition ?? "").Trim()) +
+        Site + "/charts/index.php?c=" + Uri.EscapeDataString((expedition ?? "").Trim()) +
         "&a=find&sa=findCall&hisCall=" + Uri.EscapeDataString((call ?? "").Trim());
 
     public static IReadOnlyList<DxpeditionCard> ParseList(string? html)
