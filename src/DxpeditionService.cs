@@ -118,7 +118,7 @@ public sealed class DxpeditionService : IDisposable
         catch (Exception ex)
         {
             if (gen != Volatile.Read(ref _gen)) return;
-            lock (_gate) Error = ex.Message;
+            lock (_gate) Error = _charts?.Call.Equals(expedition, StringComparison.OrdinalIgnoreCase) == true ? CachedError(ex) : ex.Message;
         }
     }
     public void Dispose() => _http.Dispose();
