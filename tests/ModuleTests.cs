@@ -34,7 +34,7 @@ public sealed class ModuleTests : IAsyncLifetime
             Qso("VP8X", "K1ABC", -3 * 24 * 60, "14.025", "20m", "CW"),
             Qso("3Y0K", "K1ABC", -60, "14.025", "20m", "CW"),
             Qso("3Y0K", "W2XYZ", -50, "7.150", "40m", "SSB"),
-            Qso("3Y0K", "DL1AA", -1, "7.155", "40m", "SSB"),
+            Qso("3Y0K", "DL1AA", 0, "7.155", "40m", "SSB"),
         ]);
         _site = ClubLogSite.Build(_data, ["--urls", "http://127.0.0.1:0"]);
         await _site.StartAsync();
