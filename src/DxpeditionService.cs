@@ -87,7 +87,7 @@ public sealed class DxpeditionService : IDisposable
         catch (Exception ex)
         {
             if (gen != Volatile.Read(ref _gen)) return;
-            lock (_gate) Error = _charts?.Call.Equals(call, StringComparison.OrdinalIgnoreCase) == true ? CachedError(ex) : ex.Message;
+            lock (_gate) Error = FailedText(call, ex);
         }
         // Passes the find generation read at open time, so a FindAsync started meanwhile makes
         // this lookup's reply be dropped.
@@ -118,10 +118,15 @@ public sealed class DxpeditionService : IDisposable
         catch (Exception ex)
         {
             if (gen != Volatile.Read(ref _gen)) return;
-            lock (_gate) Error = _charts?.Call.Equals(expedition, StringComparison.OrdinalIgnoreCase) == true ? CachedError(ex) : ex.Message;
+            lock (_gate) Error = FailedText(expedition, ex);
         }
     }
     public void Dispose() => _http.Dispose();
+    /// <summary>
+    /// A failed fetch for the call whose charts are shown says the data is cached; else its message.
+    /// </summary>
+    string FailedText(string call, Exception ex) =>
+        _charts?.Call.Equals(call, StringComparison.OrdinalIgnoreCase) == true ? CachedError(ex) : ex.Message;
     string CachedError(Exception ex) =>
         "Club Log offline · cached " + (Updated != default ? Updated.ToString("yyyy-MM-dd HH:mm 'UTC'", CultureInfo.InvariantCulture) : "data") + " · " + ex.Message;
 
