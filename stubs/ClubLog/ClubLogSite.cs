@@ -27,11 +27,12 @@ public static class ClubLogSite
     {
         var page = new StringBuilder("<table><tr><th>Callsign</th><th>Entity</th><th>Days</th><th>First QSO</th>" +
                                      "<th>Last QSO</th><th>QSOs</th><th>Uniques</th><th>Dupes</th><th></th><th></th></tr>\n");
-        foreach (var (e, log) in Expeditions(data).Select(e => (e, Log(data, e[0]))).OrderByDescending(x => x.Item2.FirstOrDefault()?.Utc))
+        var logs = Logs(data);
+        foreach (var (e, log) in Expeditions(data).Select(e => (e, logs[e[0]].ToList())).OrderByDescending(x => x.Item2.FirstOrDefault()?.Utc))
         {
             string call = Enc(e[0]);
             page.Append($"<tr><td><a href=\"/expeditions/{call}\">{call}</a>{(Flag(e[6]) ? " ★" : "")}</td><td>{Enc(e[1])}</td>")
-                .Append($"<td>{log.Select(q => q.Utc.Date).Distinct().Count()}</td>")
+                .Append($"<td>{Days(log)}</td>")
                 .Append($"<td>{log.LastOrDefault()?.Utc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}</td>")
                 .Append($"<td>{log.FirstOrDefault()?.Utc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}</td>")
                 .Append($"<td>{log.Count}</td><td>{Uniques(log)}</td><td>{Dupes(log)}</td>")
@@ -44,10 +45,10 @@ public static class ClubLogSite
     static string Charts(string data, string call)
     {
         var log = Log(data, call);
-        var modes = log.Select(q => q.Mode).Distinct().Order().ToArray();
+        var modes = Modes(log);
         string When(Qso? q) => q?.Utc.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) ?? "";
         var page = new StringBuilder($"<h2>{Enc(call)}</h2>\nFirst QSO: {When(log.LastOrDefault())}<br>\n")
-            .Append($"Last QSO: {When(log.FirstOrDefault())}<br>\nNumber of days: {log.Select(q => q.Utc.Date).Distinct().Count()}<br>\n")
+            .Append($"Last QSO: {When(log.FirstOrDefault())}<br>\nNumber of days: {Days(log)}<br>\n")
             .Append($"Total QSOs: {log.Count}<br>\nUnique Calls: {Uniques(log)}<br>\nDuplicate QSOs: {Dupes(log)}<br>\n")
             .Append("<h3>Band/Mode breakdown</h3>\n<table><tr><th>Band</th>")
             .Append(string.Concat(modes.Select(m => $"<th>{Enc(m)}</th>"))).Append("<th>Total</th></tr>\n");
@@ -73,7 +74,7 @@ public static class ClubLogSite
         var page = new StringBuilder($"<h4>{Enc(hisCall)} {(worked.Count > 0 ? "worked" : "not worked")} by {Enc(call)}</h4>\n")
             .Append($"<b>Propagation</b> from <a href=\"/\">{Enc(exp[1])}</a> ZONE: {Enc(exp[2])}\n<table><tr><th></th>")
             .Append(string.Concat(bands.Select(b => $"<th>{Enc(b)}m</th>"))).Append("</tr>\n");
-        foreach (var mode in log.Select(q => q.Mode).Distinct().Order())
+        foreach (var mode in Modes(log))
             page.Append($"<tr><th>{Enc(mode)}</th>")
                 .Append(string.Concat(bands.Select(b => $"<td id=\"c{b}{mode}\">{(worked.Contains($"c{b}{mode}") ? "X" : "")}</td>")))
                 .Append("</tr>\n");
@@ -105,12 +106,19 @@ public static class ClubLogSite
 
     static List<string[]> Expeditions(string data) => Csv(data, "expeditions.csv", 8).ToList();
 
-    /// <summary>The expedition's QSOs, newest first.</summary>
-    static List<Qso> Log(string data, string call) =>
-        Csv(data, "qsos.csv", 6).Where(f => f[0] == call)
-            .Select(f => new Qso(f[1].ToUpperInvariant(), DateTimeOffset.Parse(f[2], CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal),
-                f[3], f[4].TrimEnd('m', 'M'), f[5].ToUpperInvariant()))
-            .OrderByDescending(q => q.Utc).ToList();
+    /// <summary>Each expedition's QSOs, newest first.</summary>
+    static ILookup<string, Qso> Logs(string data) =>
+        Csv(data, "qsos.csv", 6)
+            .Select(f => (Expedition: f[0], Qso: new Qso(f[1].ToUpperInvariant(),
+                DateTimeOffset.Parse(f[2], CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal),
+                f[3], f[4].TrimEnd('m', 'M'), f[5].ToUpperInvariant())))
+            .OrderByDescending(x => x.Qso.Utc).ToLookup(x => x.Expedition, x => x.Qso);
+
+    static List<Qso> Log(string data, string call) => Logs(data)[call].ToList();
+
+    static string[] Modes(List<Qso> log) => log.Select(q => q.Mode).Distinct().Order().ToArray();
+
+    static int Days(List<Qso> log) => log.Select(q => q.Utc.Date).Distinct().Count();
 
     static string[] Bands(List<Qso> log) =>
         log.Select(q => q.Band).Distinct().OrderByDescending(b => int.TryParse(b, out int m) ? m : 0).ToArray();
