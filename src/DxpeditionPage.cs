@@ -115,7 +115,7 @@ public static class DxpeditionPage
         var prop = Regex.Match(main, "Propagation</b>\\s*from\\s*<a[^>]*>([^<]+)", RegexOptions.IgnoreCase);
         if (!prop.Success) prop = Regex.Match(main, "from\\s*<a[^>]*>([^<]+)</a>", RegexOptions.IgnoreCase);
         var zone = Regex.Match(main, "ZONE:\\s*([0-9]+)", RegexOptions.IgnoreCase);
-        var parts = html.Split("<!--");
+        var parts = html.Split("<!--").Select(part => part.Split("-->")[0]).ToArray();
         // The second section is read as the grid square; anything longer than eight characters or
         // still holding markup is treated as not a grid.
         var grid = parts.Length > 1 ? Text(parts[1]) : "";

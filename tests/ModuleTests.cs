@@ -63,7 +63,9 @@ public sealed class ModuleTests : IAsyncLifetime
     {
         await Until(s => At(s, "log") != "null");
         await Handle("find", """{"call":"w2xyz"}""");
-        Assert.Equal(["40 SSB"], Worked(await Until(s => At(s, "log") != "null" && At(s, "log.call") == "W2XYZ")));
+        var found = await Until(s => At(s, "log") != "null" && At(s, "log.call") == "W2XYZ");
+        Assert.Equal(["40 SSB"], Worked(found));
+        Assert.Equal("JD15", At(found, "log.grid"));
 
         await Handle("select", """{"call":"VP8X"}""");
         var snap = await Until(s => At(s, "charts.call") == "VP8X" && At(s, "log") != "null");

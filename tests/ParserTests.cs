@@ -7,6 +7,7 @@ public class ParserTests
     [InlineData(null)]
     [InlineData("")]
     [InlineData("<html><body>maintenance</body></html>")]
+    [InlineData("<p>maintenance</p>\n<!---->\n<!---->\n</body>")]
     public void Every_page_parser_gives_empty_values_for_a_blank_page(string? html)
     {
         Assert.Empty(DxpeditionPage.ParseList(html));

@@ -78,7 +78,7 @@ public static class ClubLogSite
             page.Append($"<tr><th>{Enc(mode)}</th>")
                 .Append(string.Concat(bands.Select(b => $"<td id=\"c{b}{mode}\">{(worked.Contains($"c{b}{mode}") ? "X" : "")}</td>")))
                 .Append("</tr>\n");
-        return page.Append($"</table>\n<!--{Enc(exp[3])}\n<!--{string.Join(",", worked)}\n").ToString();
+        return page.Append($"</table>\n<!--{Enc(exp[3])}-->\n<!--{string.Join(",", worked)}-->\n</body>").ToString();
     }
 
     static IResult Live(string data, string call)
