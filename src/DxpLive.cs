@@ -30,7 +30,7 @@ public static class DxpLive
 
     public static IReadOnlyList<DxpNow> Collect(IEnumerable<SpotInfo> spots, string expedition, DxpeditionLog log, DateTimeOffset utc)
     {
-        if (spots == null || expedition.Trim().Length < 3) return Array.Empty<DxpNow>();
+        if (spots == null || (expedition ?? "").Trim().Length < 3) return Array.Empty<DxpNow>();
         var newest = new Dictionary<string, SpotInfo>(StringComparer.Ordinal);
         foreach (var spot in spots)
         {
