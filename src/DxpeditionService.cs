@@ -156,9 +156,8 @@ public sealed class DxpeditionService : IDisposable
         try
         {
             DiskCache cache;
-            // Only twelve charts are saved, in dictionary enumeration order, which keeps the cache
-            // file small.
-            lock (_gate) cache = new DiskCache { Updated = Updated, List = _list.ToArray(), Charts = _chartCache.Values.Take(12).ToArray() };
+            // Only the twelve charts added last are saved, which keeps the cache file small.
+            lock (_gate) cache = new DiskCache { Updated = Updated, List = _list.ToArray(), Charts = _chartCache.Values.TakeLast(12).ToArray() };
             var directory = Path.GetDirectoryName(_cachePath);
             if (string.IsNullOrWhiteSpace(directory)) return;
             Directory.CreateDirectory(directory);
