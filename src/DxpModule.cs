@@ -109,7 +109,7 @@ public sealed class DxpModule : IHccModule, IAsyncDisposable
         if (err.Length > 0) return ModuleReply.Fail(err);
         radio.Cat.ShowDial(hz, null);
         return ModuleReply.Done("QSY " + (hz / 1000.0).ToString("0.0", CultureInfo.InvariantCulture)
-                                + " " + (mode.Length > 0 ? mode : ""));
+                                + " " + mode);
     }
 
     /// <summary>
@@ -319,13 +319,11 @@ public sealed class DxpModule : IHccModule, IAsyncDisposable
         var clubNow = ClubLive.Current;
         bool stream = clubNow.Live
                       && clubNow.Call.Equals(selectedCall, StringComparison.OrdinalIgnoreCase);
-        bool on = true;
-        string err = Dxp.Error;
         string updated = Dxp.Updated == default ? "" : Dxp.Updated.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
         return new
         {
-            on,
-            error = err,
+            on = true,
+            error = Dxp.Error,
             updated,
             selected = selectedCall,
             now = now.Count == 0 ? null : MapNow(now[0]),
