@@ -122,7 +122,7 @@ public static class DxpeditionPage
         if (grid.Length > 8 || grid.Contains('<')) grid = "";
         // The third section is a comma list of slot ids the station has logged, compared
         // case-insensitively against the cell ids.
-        var logged = new HashSet<string>((parts.Length > 2 ? parts[2].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : []).Select(id => id.Trim()), StringComparer.OrdinalIgnoreCase);
+        var logged = new HashSet<string>((parts.Length > 2 ? parts[2].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : []), StringComparer.OrdinalIgnoreCase);
         var modes = new List<string>(); var bands = new List<string>(); var slots = new List<DxpeditionSlot>();
         foreach (Match tr in Regex.Matches(main, "<tr\\b[^>]*>(.*?)</tr>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
         {
