@@ -44,15 +44,15 @@ public static class DxpeditionPage
             // not leak into it; calls under three characters are dropped.
             var call = WebUtility.UrlDecode(link.Groups[1].Value).Trim().ToUpperInvariant();
             if (call.Length < 3) continue;
-            var tr1 = tr.Groups[1].Value;
+            var rowHtml = tr.Groups[1].Value;
             cards.Add(new DxpeditionCard
             {
                 Call = call, Entity = Text(cells[1].Groups[1].Value), Days = Int(Text(cells[2].Groups[1].Value)),
                 First = Text(cells[3].Groups[1].Value), Last = Text(cells[4].Groups[1].Value),
                 Qsos = Int(Text(cells[5].Groups[1].Value)), Uniques = Int(Text(cells[6].Groups[1].Value)),
                 Dupes = Text(cells[7].Groups[1].Value),
-                Oqrs = tr1.Contains("cart-2x", StringComparison.OrdinalIgnoreCase) || tr1.Contains("OQRS", StringComparison.OrdinalIgnoreCase),
-                Stream = tr1.Contains("livestream", StringComparison.OrdinalIgnoreCase), Star = callHtml.Contains('★'),
+                Oqrs = rowHtml.Contains("cart-2x", StringComparison.OrdinalIgnoreCase) || rowHtml.Contains("OQRS", StringComparison.OrdinalIgnoreCase),
+                Stream = rowHtml.Contains("livestream", StringComparison.OrdinalIgnoreCase), Star = callHtml.Contains('★'),
             });
         }
         return cards;
